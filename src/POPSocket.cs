@@ -32,6 +32,7 @@ namespace VELDEMEX
 			stream = client.GetStream();
 			reader = new StreamReader(stream);
 			writer = new StreamWriter(stream);
+			writer.NewLine = "\r\n";
 			
 			srv = name;
 			pt  = port;
@@ -84,6 +85,7 @@ namespace VELDEMEX
       this.stream = this.client.GetStream();
       this.reader = new StreamReader(stream);
       this.writer = new StreamWriter(stream);
+      this.writer.NewLine = "\r\n";
       this.srv = host;
       this.pt = port;
       this.Connected = true;

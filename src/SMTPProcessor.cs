@@ -123,6 +123,8 @@ namespace VELDEMEX
                 Globals.WriteLog("##########################################################");
                 _quitRequested = true;
               }
+              else
+                serverResp = "";//message lines get no reply
             }
             else if (resp.ToLower() == "data")
             {
@@ -510,7 +512,7 @@ namespace VELDEMEX
         frm.Email = this.mailFrom;
         frm.Key = iExpired;
         frm.From = 1;
-        frm.Show();
+        frm.ShowDialog();
       }
       
       GC.Collect(0);

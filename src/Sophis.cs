@@ -91,13 +91,12 @@ namespace VELDEMEX
 			}
 			if (SophisIP1 != "" || SophisIP2 != "") 
 			{
-				if (IsAlpha(SophisIP1)) 
+				if (i == 0 && IsAlpha(SophisIP1)) 
 				{
 					SophisIP1 = Globals.GetIPAddress(SophisIP1);
 				}
-				// SophisIP1 is always parsed, even when i is 1, so an empty or unparsable
-				// SophisIP1 throws here before the try block and the retry below is never reached.
-				IPAddress ipAddr = IPAddress.Parse(SophisIP1);
+				// SophisIP1 is parsed only for the first attempt; the retry with i = 1 uses SophisIP2.
+				IPAddress ipAddr = (i == 0) ? IPAddress.Parse(SophisIP1) : null;
 				if (i == 1 && SophisIP2 != "") 
 				{
 					if (IsAlpha(SophisIP2)) 
@@ -127,6 +126,8 @@ namespace VELDEMEX
 				}
 				catch (Exception)
 				{
+					// Set before any retry, so a retry that connects leaves Connected true.
+					Connected = false;
 					if (i == 0) 
 					{
 						SophisIP1 = "";
@@ -137,10 +138,7 @@ namespace VELDEMEX
 					}
 					if (i == 0 && SophisIP2 != "") 
 					{
-						// i++ passes the value before the increment, so this retry calls
-						// Connect(0) again with SophisIP1 now cleared, not Connect(1);
-						// IPAddress.Parse("") then throws outside the try.
-						Connect(i++);
+						Connect(i + 1);
 					} 
 					else if (SophisFoundIn == "Cache") 
 					{
@@ -153,9 +151,6 @@ namespace VELDEMEX
 							Connect(0);
 						}
 					}
-					// This runs after any retry returns, so Connected reads false here even if a
-					// nested Connect succeeded.
-					Connected = false;
 				}
 			}
 			return MLSophis;
