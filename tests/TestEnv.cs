@@ -22,7 +22,7 @@ namespace VELDEMEX.Tests
 		public const string Account = "alice@account.example";
 		public const string ExpiredAccount = "bob@account.example";
 
-		public readonly string Root = Path.Combine(Path.GetTempPath(), "quavero-tests-" + Guid.NewGuid().ToString("N"));
+		private readonly string Root = Path.Combine(Path.GetTempPath(), "quavero-tests-" + Guid.NewGuid().ToString("N"));
 		public readonly string InstallDir;
 		private readonly SMTPListener smtpListener = new SMTPListener(IPAddress.Loopback, SMTPPort);
 		private readonly POP3Listener pop3Listener = new POP3Listener(IPAddress.Loopback, POP3Port);
