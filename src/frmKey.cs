@@ -53,7 +53,6 @@ namespace VELDEMEX
 			btnOK.Text = "OK";
 			btnOK.Location = new Point(333, 152);
 			btnOK.DialogResult = DialogResult.OK;
-			btnOK.Click += new EventHandler(btnOK_Click);
 
 			this.Controls.Add(lblMessage);
 			this.Controls.Add(btnOK);
@@ -74,11 +73,6 @@ namespace VELDEMEX
 
 			lblMessage.Text = strMessage + "\n\n" +
 				"Please obtain a new key from the 'Lost QuaveRo Key' Option under the Help tab and update your key under 'Accounts'.";
-		}
-
-		private void btnOK_Click(object sender, EventArgs e)
-		{
-			this.Close();
 		}
 	}
 }
