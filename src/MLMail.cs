@@ -627,6 +627,7 @@ namespace VELDEMEX
             // throws before any account lookup.
             RegistryKey rkSubkey = rk.OpenSubKey("SOFTWARE\\QuaveRo\\Control Center\\Global");
             mail.InstallDir = rkSubkey.GetValue("InstallDir").ToString();
+            rkSubkey.Close();
 
             // The email address is used verbatim as the last registry path segment.
             rkSubkey = rk.OpenSubKey("SOFTWARE\\QuaveRo\\Control Center\\Accounts\\"+ mail.EmailAddress);
@@ -671,8 +672,7 @@ namespace VELDEMEX
                 blnReturn = true;
                 rkSubkey.Close();
             }
-            // rkSubkey is closed only on the success path. The Global subkey opened first is not
-            // closed here.
+            // rkSubkey is closed only on the success path.
             rk.Close(); 
 
             return blnReturn;
@@ -702,6 +702,7 @@ namespace VELDEMEX
             string strIP = "";
             string strLocalIP = "";
             string strCheckAddress = "";
+            StreamReader sr = null;
 
             if (fromaddress.IndexOf("@") > 0)
             {
@@ -740,7 +741,7 @@ namespace VELDEMEX
                 if (File.Exists(fullpath))
                 {
                     FileStream inFile = new FileStream(fullpath, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    StreamReader sr = new StreamReader(inFile);
+                    sr = new StreamReader(inFile);
 
                     // The scan stops at the first matching line, so only one log entry is written
                     // per call.
@@ -754,16 +755,21 @@ namespace VELDEMEX
                             {
                                 // The line format is "entry<TAB>white|black", or the same with a
                                 // space separator when no tab is present. Everything after the
-                                // first separator, trimmed and lowercased, is the list name.
+                                // first separator, trimmed and lowercased, is the list name. A line
+                                // with neither separator is skipped.
                                 if (strValue.IndexOf("\t") > 0)
                                 {
                                     strCheckList = strValue.Substring(0, strValue.IndexOf("\t")).ToLower().Trim();
                                     strKey = strValue.Substring(strValue.IndexOf("\t") + 1).ToLower().Trim();
                                 }
-                                else
+                                else if (strValue.IndexOf(" ") > -1)
                                 {
                                     strCheckList = strValue.Substring(0, strValue.IndexOf(" ")).ToLower().Trim();
                                     strKey = strValue.Substring(strValue.IndexOf(" ") + 1).ToLower().Trim();
+                                }
+                                else
+                                {
+                                    continue;
                                 }
 
                                 if (strKey.ToLower() == "white" && checklist.ToLower() == "white")
@@ -817,7 +823,7 @@ namespace VELDEMEX
                                         blnReturn = true;
                                         Globals.WriteLog("Blacklisted Domain " + strCheckAddress);
                                     }
-                                    else if (originationIP != "" && Globals.IsIpAddress(strCheckList) && originationIP.IndexOf(strCheckList) > -1)
+                                    else if (originationIP != "" && Globals.IsIpAddress(strCheckList) && Array.Exists(originationIP.Split(','), ip => ip.Trim() == strCheckList))
                                     {
                                         blnReturn = true;
                                         Globals.WriteLog("Blacklisted IP " + strCheckList);
@@ -832,7 +838,6 @@ namespace VELDEMEX
                     inFile.Close();
                 }
 
-                // The registry keys are released only when no exception occurs before this point.
                 rkSubkey.Close();
                 rk.Close();
                 rkSubkey = null;
@@ -843,6 +848,18 @@ namespace VELDEMEX
                 if (Globals.Logging == true)
                 {
                     Globals.WriteLog("MLERROR: Checking blacklist/whitelist: " + ex.Message);
+                }
+            }
+            finally
+            {
+                // Closing the reader closes the file too.
+                if (sr != null)
+                {
+                    sr.Close();
+                }
+                if (rkSubkey != null)
+                {
+                    rkSubkey.Close();
                 }
             }
 

@@ -81,6 +81,7 @@ namespace VELDEMEX
 		public void Connect(string host, int port)
     {
       this.Close();
+      this.client = new TcpClient();
       this.client.Connect(host, port);
       this.stream = this.client.GetStream();
       this.reader = new StreamReader(stream);

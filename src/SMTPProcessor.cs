@@ -111,9 +111,9 @@ namespace VELDEMEX
                 Globals.WriteLog("##########################################################");       
                 _quitRequested = true;
               }
-              else if (!_dataPartStarted)
+              else if (!_dataPartStarted && !resp.ToLower().StartsWith("quit"))
               {
-                serverResp = "250 OK";//reply ok to every command
+                serverResp = "250 OK";//reply ok to every command but QUIT
               }
               else if (resp.ToLower().StartsWith("quit"))
               {
@@ -205,7 +205,7 @@ namespace VELDEMEX
                 else if (resp2.IndexOf("@") > 0)
                   cSettings.Recips = cSettings.Recips + resp2.ToLower().Trim() + ",";
                 
-                if (resp2.Substring(resp2.Length - 1, 1) == ",")
+                if (resp2 == "" || resp2.Substring(resp2.Length - 1, 1) == ",")
                 {
                   bCC = true;
                 }
@@ -225,7 +225,7 @@ namespace VELDEMEX
                 else if (resp2.IndexOf("@") > 0)
                   cSettings.Recips = cSettings.Recips + resp2.ToLower().Trim() + ",";
                 
-                if (resp2.Substring(resp2.Length - 1, 1) == ",")
+                if (resp2 == "" || resp2.Substring(resp2.Length - 1, 1) == ",")
                 {
                   bCC = true;
                 }
@@ -299,7 +299,7 @@ namespace VELDEMEX
             }
             else if (iAuthAttempt == 0 && resp.ToLower().StartsWith("auth login"))
             {
-              if (RequireAuthorization == false)
+              if (RequireAuthorization)
               {
                 serverResp = "334 " + Convert.ToBase64String(Encoding.Default.GetBytes("Username:"));
               }
@@ -320,7 +320,10 @@ namespace VELDEMEX
               if (iAuthAttempt == 1)
                 iAuthAttempt++;
               else
+              {
                 iAuthAttempt = 0;
+                serverResp = "235 Authentication successful";//the login is tried upstream at MAIL FROM
+              }
             }
             else if (RequireAuthorization && resp == "*")
             {
@@ -372,9 +375,10 @@ namespace VELDEMEX
                 {
                   sSocket = new SMTPSocket(cSettings.SMTPServer, cSettings.SMTPPort);
                   socketCreated = true;
+                  resp2 = sSocket.GetFullResponse();
                 }
-
-                resp2 = sSocket.GetFullResponse();
+                else
+                  resp2 = "220";//the server greeted this connection with the first message
 
                 if (resp2.StartsWith("220"))
                 {
@@ -485,6 +489,8 @@ namespace VELDEMEX
         reader.Close();
         nwStream.Close();
         _socket.Close();
+        if (sSocket != null && sSocket.Connected)
+          sSocket.Close();
         if (this.BadUser)
         {
           if(MessageBox.Show("Sending and Receiving mail for " + this.mailFrom + " has not been configured yet.\n\n" +

@@ -268,6 +268,7 @@ namespace VELDEMEX
 			RegistryKey rkGlobal = Registry.LocalMachine;
 			RegistryKey rkEmailMgrGlobal = rkGlobal.OpenSubKey("SOFTWARE\\QuaveRo\\Control Center\\Global");
 			int intSophisFound = 1;
+			StreamReader srCache = null;
 
 			try 
 			{
@@ -280,7 +281,7 @@ namespace VELDEMEX
 				{		
 					FileStream fsRead = new FileStream(strPath, FileMode.Open, FileAccess.Read, FileShare.Read);
 
-					StreamReader srCache = new StreamReader(fsRead);
+					srCache = new StreamReader(fsRead);
 							
 					while ((strReadLine = srCache.ReadLine()) != null)
 					{		
@@ -371,9 +372,8 @@ namespace VELDEMEX
 								}
 							}
 						}
-						// The scan stops after the first match because intSophisFound becomes 2
-						// then, so SophisIP2 is never filled from the cache.
-						if ((SophisIP1 != "" && SophisIP2 != "") || intSophisFound == 2) 
+						// The scan stops once a second match has filled SophisIP2.
+						if (SophisIP1 != "" && SophisIP2 != "") 
 						{
 							break;
 						}
@@ -391,7 +391,15 @@ namespace VELDEMEX
 			}	
 			finally 
 			{
-				rkEmailMgrGlobal.Close();
+				// Closing the reader closes the file too.
+				if (srCache != null) 
+				{
+					srCache.Close();
+				}
+				if (rkEmailMgrGlobal != null) 
+				{
+					rkEmailMgrGlobal.Close();
+				}
 				rkGlobal.Close();
 			}
 

@@ -56,6 +56,16 @@ namespace VELDEMEX.Tests
 		}
 
 		[Fact]
+		public void POPSocketReconnectsToTheSameServer()
+		{
+			POPSocket socket = new POPSocket("127.0.0.1", 1110);
+			Assert.StartsWith("+OK", socket.RecvResponse());
+			socket.ReConnect();
+			Assert.StartsWith("+OK", socket.RecvResponse());
+			socket.Close();
+		}
+
+		[Fact]
 		public void UnknownAddressIsRefusedAndQuitStillWorks()
 		{
 			using (Conversation c = new Conversation(TestEnv.POP3Port))

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net.Sockets;
+using Microsoft.Win32;
 using Xunit;
 
 namespace VELDEMEX.Tests
@@ -82,6 +83,19 @@ namespace VELDEMEX.Tests
 			mail.FromAddress = "heidi@nowhere.invalid";
 			mail.FromDomain = "nowhere.invalid";
 			Assert.StartsWith("-ERR", new QuaveRo(mail).ProcessOutgoingMail());
+
+			// with no Global key there is no cache to read, and the lookup is asked
+			mail.FromAddress = TestEnv.Account;
+			mail.FromDomain = "account.example";
+			Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\QuaveRo\Control Center\Global");
+			try
+			{
+				Assert.StartsWith("-ERR 622", new QuaveRo(mail).ProcessOutgoingMail());
+			}
+			finally
+			{
+				env.AddGlobal();
+			}
 		}
 
 		[Fact]
@@ -89,6 +103,7 @@ namespace VELDEMEX.Tests
 		{
 			File.WriteAllLines(Path.Combine(env.InstallDir, "mllist.ini"), new string[] {
 				"# white and black list",
+				"a-line-with-no-separator",
 				"ivan@white.example\twhite",
 				"white.example white",
 				"203.0.113.5\twhite",
@@ -107,6 +122,7 @@ namespace VELDEMEX.Tests
 			Assert.True(mail.IsListed("judy@black.example", "", "black"));
 			Assert.True(mail.IsListed("leo@black.example", "", "black"));
 			Assert.True(mail.IsListed("kim@other.example", "10.0.0.1,198.51.100.7", "black"));
+			Assert.False(mail.IsListed("kim@other.example", "198.51.100.70", "black"));
 			Assert.False(mail.IsListed("kim@other.example", "198.51.100.9", "white"));
 			Assert.False(mail.IsListed("kim@other.example", "198.51.100.9", "black"));
 		}

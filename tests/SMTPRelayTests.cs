@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
@@ -53,6 +54,39 @@ namespace VELDEMEX.Tests
 				Assert.Contains("Body of " + subject + i, message);
 			}
 			Assert.Equal(sent + 2, TestEnv.Sent(TestEnv.Account));
+		}
+
+		[Fact]
+		public void AccountSendsASecondMessageOnTheSameConnection()
+		{
+			string subject = Guid.NewGuid().ToString();
+
+			using (Conversation c = new Conversation(TestEnv.SMTPPort))
+			{
+				Assert.Equal("250 OK", SendMail(c, TestEnv.Account, subject));
+				Assert.Equal("250 OK", c.Send("MAIL FROM:<" + TestEnv.Account + ">"));
+				Assert.StartsWith("250", c.Send("RCPT TO:<carol@example.org>"));
+				Assert.StartsWith("354", c.Send("DATA"));
+				c.Write("Subject: " + subject + " again", "", "Body");
+				Assert.Equal("250 OK", c.Send("."));
+				Assert.Equal("221 Bye", c.Send("QUIT"));
+			}
+			TestEnv.CloseForm("QuaveRo Key");
+			Assert.Single(TestEnv.Messages(), m => m.Contains("Subject: " + subject + " again"));
+		}
+
+		[Fact]
+		public void ClientLogsInWithAuthLogin()
+		{
+			using (Conversation c = new Conversation(TestEnv.SMTPPort))
+			{
+				c.Read();
+				c.Send("EHLO client");
+				Assert.Equal("334 VXNlcm5hbWU6", c.Send("AUTH LOGIN"));
+				Assert.Equal("334 UGFzc3dvcmQ6", c.Send(Convert.ToBase64String(Encoding.ASCII.GetBytes("alice"))));
+				Assert.StartsWith("235 ", c.Send(Convert.ToBase64String(Encoding.ASCII.GetBytes("secret"))));
+				Assert.StartsWith("221 ", c.Send("QUIT"));
+			}
 		}
 
 		[Fact]

@@ -33,10 +33,7 @@ namespace VELDEMEX.Tests
 			InstallDir = Path.Combine(Root, "install");
 			Directory.CreateDirectory(InstallDir);
 
-			RegistryKey global = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\QuaveRo\Control Center\Global");
-			global.SetValue("InstallDir", InstallDir);
-			global.SetValue("Logging", "True");
-			global.Close();
+			AddGlobal();
 			AddAccount(Account, "not a key");
 			AddAccount(ExpiredAccount, Key(ExpiredAccount + "|2020-01-01"));
 
@@ -44,6 +41,14 @@ namespace VELDEMEX.Tests
 			smtpListener.Start();
 			pop3Listener.Start();
 			Assert.True(smtpListener.Started && pop3Listener.Started);
+		}
+
+		public void AddGlobal()
+		{
+			RegistryKey global = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\QuaveRo\Control Center\Global");
+			global.SetValue("InstallDir", InstallDir);
+			global.SetValue("Logging", "True");
+			global.Close();
 		}
 
 		private static void AddAccount(string email, string key)
