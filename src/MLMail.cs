@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using Microsoft.Win32;
 
 namespace VELDEMEX
@@ -693,20 +692,18 @@ namespace VELDEMEX
             RegistryKey rkSubkey = rk.OpenSubKey("SOFTWARE\\QuaveRo\\Control Center\\Global");
             bool blnReturn = false;
             string InstallDir = rkSubkey.GetValue("InstallDir").ToString();
-            string strCheckDomain = "";
-            string strCheckIP = "";
-            string strCheckList = "";
+            string strEntry = "";
 
-            string strKey = "";
+            string strListName = "";
 			string strValue = null;
             string strIP = "";
             string strLocalIP = "";
-            string strCheckAddress = "";
+            string strCheckDomain = "";
             StreamReader sr = null;
 
             if (fromaddress.IndexOf("@") > 0)
             {
-                strCheckAddress = fromaddress.Substring(fromaddress.IndexOf("@") + 1).ToLower().Trim();
+                strCheckDomain = fromaddress.Substring(fromaddress.IndexOf("@") + 1).ToLower().Trim();
             }
 
             if (originationIP.IndexOf(",") > -1)
@@ -759,74 +756,74 @@ namespace VELDEMEX
                                 // with neither separator is skipped.
                                 if (strValue.IndexOf("\t") > 0)
                                 {
-                                    strCheckList = strValue.Substring(0, strValue.IndexOf("\t")).ToLower().Trim();
-                                    strKey = strValue.Substring(strValue.IndexOf("\t") + 1).ToLower().Trim();
+                                    strEntry = strValue.Substring(0, strValue.IndexOf("\t")).ToLower().Trim();
+                                    strListName = strValue.Substring(strValue.IndexOf("\t") + 1).ToLower().Trim();
                                 }
                                 else if (strValue.IndexOf(" ") > -1)
                                 {
-                                    strCheckList = strValue.Substring(0, strValue.IndexOf(" ")).ToLower().Trim();
-                                    strKey = strValue.Substring(strValue.IndexOf(" ") + 1).ToLower().Trim();
+                                    strEntry = strValue.Substring(0, strValue.IndexOf(" ")).ToLower().Trim();
+                                    strListName = strValue.Substring(strValue.IndexOf(" ") + 1).ToLower().Trim();
                                 }
                                 else
                                 {
                                     continue;
                                 }
 
-                                if (strKey.ToLower() == "white" && checklist.ToLower() == "white")
+                                if (strListName.ToLower() == "white" && checklist.ToLower() == "white")
                                 {
                                     // An entry containing "@" after its first character is a full
                                     // address and must equal the whole sender address
                                     // case-insensitively. It never falls through to the domain or
                                     // IP checks.
-                                    if (strCheckList.IndexOf("@") > 0)
+                                    if (strEntry.IndexOf("@") > 0)
                                     {
-                                        if (strCheckList == fromaddress.ToLower().Trim())
+                                        if (strEntry == fromaddress.ToLower().Trim())
                                         {
                                             blnReturn = true;
-                                            Globals.WriteLog("Whitelisted User " + strCheckList);
+                                            Globals.WriteLog("Whitelisted User " + strEntry);
                                         }
                                     }
-                                    else if (strCheckAddress != "" && strCheckAddress == strCheckList)
+                                    else if (strCheckDomain != "" && strCheckDomain == strEntry)
                                     {
                                         blnReturn = true;
-                                        Globals.WriteLog("Whitelisted Domain " + strCheckAddress);
+                                        Globals.WriteLog("Whitelisted Domain " + strCheckDomain);
                                     }
-                                    else if (strIP != "" && Globals.IsIpAddress(strCheckList) && !Globals.IsLocalIP(strCheckList))
+                                    else if (strIP != "" && Globals.IsIpAddress(strEntry) && !Globals.IsLocalIP(strEntry))
                                     {
-                                        if (strCheckList == strIP)
+                                        if (strEntry == strIP)
                                         {
                                             blnReturn = true;
-                                            Globals.WriteLog("Whitelisted IP " + strCheckList);
+                                            Globals.WriteLog("Whitelisted IP " + strEntry);
                                         }
                                     }
-                                    else if (strLocalIP != "" && Globals.IsIpAddress(strCheckList) && Globals.IsLocalIP(strCheckList))
+                                    else if (strLocalIP != "" && Globals.IsIpAddress(strEntry) && Globals.IsLocalIP(strEntry))
                                     {
-                                        if (strCheckList == strLocalIP)
+                                        if (strEntry == strLocalIP)
                                         {
                                             blnReturn = true;
-                                            Globals.WriteLog("Whitelisted Local IP " + strCheckList);
+                                            Globals.WriteLog("Whitelisted Local IP " + strEntry);
                                         }
                                     }
                                 }
-                                else if (strKey.ToLower() == "black" && checklist.ToLower() == "black")
+                                else if (strListName.ToLower() == "black" && checklist.ToLower() == "black")
                                 {
-                                    if (strCheckList.IndexOf("@") > 0)
+                                    if (strEntry.IndexOf("@") > 0)
                                     {
-                                        if (strCheckList == fromaddress.ToLower().Trim())
+                                        if (strEntry == fromaddress.ToLower().Trim())
                                         {
                                             blnReturn = true;
-                                            Globals.WriteLog("Blacklisted User " + strCheckList);
+                                            Globals.WriteLog("Blacklisted User " + strEntry);
                                         }
                                     }
-                                    else if (strCheckAddress != "" && strCheckAddress == strCheckList)
+                                    else if (strCheckDomain != "" && strCheckDomain == strEntry)
                                     {
                                         blnReturn = true;
-                                        Globals.WriteLog("Blacklisted Domain " + strCheckAddress);
+                                        Globals.WriteLog("Blacklisted Domain " + strCheckDomain);
                                     }
-                                    else if (originationIP != "" && Globals.IsIpAddress(strCheckList) && Array.Exists(originationIP.Split(','), ip => ip.Trim() == strCheckList))
+                                    else if (originationIP != "" && Globals.IsIpAddress(strEntry) && Array.Exists(originationIP.Split(','), ip => ip.Trim() == strEntry))
                                     {
                                         blnReturn = true;
-                                        Globals.WriteLog("Blacklisted IP " + strCheckList);
+                                        Globals.WriteLog("Blacklisted IP " + strEntry);
                                     }
                                 }
                             }
