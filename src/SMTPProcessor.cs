@@ -55,14 +55,14 @@ namespace VELDEMEX
       string resp2 = "";
       string userName = "";
       string passWord = "";
-      bool bResp = false;
+      bool bAuthenticated = false;
       int iAuthAttempt = 0;
       int iAttempt = 0;
       int iExpired = -1;
       bool bReceivedParsed = false;
-      bool headerAdded = false;
-      bool headerAdded2 = false;
-      bool bCC = false;
+      bool toAdded = false;
+      bool ccAdded = false;
+      bool bContinued = false;
       bool subAdded = false;
       bool dateAdded = false;
       bool socketCreated = false;
@@ -195,7 +195,7 @@ namespace VELDEMEX
                 bReceivedHeader = false;
               }
               //'To:' header
-              else if (headerAdded == false && resp2.Length > 3 && (resp2.ToLower().IndexOf("to:") == 0 || bCC))
+              else if (toAdded == false && resp2.Length > 3 && (resp2.ToLower().IndexOf("to:") == 0 || bContinued))
               {
                 if (resp2.ToLower().IndexOf("to:") == 0)
                   resp2 = resp2.Substring(resp2.ToLower().IndexOf("to:") + 3).Trim();
@@ -207,16 +207,16 @@ namespace VELDEMEX
                 
                 if (resp2 == "" || resp2.Substring(resp2.Length - 1, 1) == ",")
                 {
-                  bCC = true;
+                  bContinued = true;
                 }
                 else
                 {
-                  bCC = false;
-                  headerAdded = true;
+                  bContinued = false;
+                  toAdded = true;
                 }
               }
               //'CC:' header
-              else if (headerAdded2 == false && resp2.Length > 3 && (resp2.ToLower().IndexOf("cc:") == 0 || bCC))
+              else if (ccAdded == false && resp2.Length > 3 && (resp2.ToLower().IndexOf("cc:") == 0 || bContinued))
               {
                 if (resp2.ToLower().IndexOf("cc:") == 0)
                   resp2 = resp2.Substring(resp2.ToLower().IndexOf("cc:") + 3).Trim();
@@ -227,11 +227,11 @@ namespace VELDEMEX
                 
                 if (resp2 == "" || resp2.Substring(resp2.Length - 1, 1) == ",")
                 {
-                  bCC = true;
+                  bContinued = true;
                 }
                 else
                 {
-                  headerAdded2 = true;
+                  ccAdded = true;
                 }
               }
               //'Subject: ' header
@@ -256,13 +256,13 @@ namespace VELDEMEX
             {
               _dataPartStarted = false;
               bMore = false;
-              headerAdded = false;
-              headerAdded2 = false;
+              toAdded = false;
+              ccAdded = false;
               dateAdded = false;
               subAdded = false;
               bReceivedHeader = false;
               bReceivedParsed = false;
-              bCC  = false;
+              bContinued  = false;
               sArchive = "";
               
               if (iExpired < 0)
@@ -387,7 +387,7 @@ namespace VELDEMEX
 
                   if (resp2.StartsWith("250"))
                   {
-                    while (bResp == false && iAttempt < 6)
+                    while (bAuthenticated == false && iAttempt < 6)
                     {
                       sSocket.SendCommand("AUTH LOGIN");
                       resp2 = sSocket.GetFullResponse();
@@ -424,7 +424,7 @@ namespace VELDEMEX
 
                       if (resp2.StartsWith("235"))
                       {
-                        bResp = true;
+                        bAuthenticated = true;
                       }
                       else
                       {
