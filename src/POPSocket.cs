@@ -1,6 +1,4 @@
 #region Imports
-using System.Drawing;
-using System.Windows.Forms;
 using System.Net.Sockets;
 using System.Text;
 using System.IO;

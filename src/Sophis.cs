@@ -2,9 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.IO;
-using System.Timers;
 using Microsoft.Win32;
-using VELDEMEX;
 
 
 namespace VELDEMEX
@@ -80,7 +78,7 @@ namespace VELDEMEX
 			System.Text.RegularExpressions.Regex objAlphaPattern = new System.Text.RegularExpressions.Regex("[^a-zA-Z]");
 			return !objAlphaPattern.IsMatch(strToCheck);
 		}
-		public TcpClient Connect(int i)  //i = 0 check SophisIP1 0r i = 1 use SophisIP2
+		public TcpClient Connect(int i)  //i = 0 check SophisIP1 or i = 1 use SophisIP2
 		{
 			int intPort = 6573; //Hard Coded Port for now
 			// The cache is read only on the first attempt, before any source has been recorded;
@@ -265,8 +263,8 @@ namespace VELDEMEX
 			{
 				Globals.WriteLog("Sophis Checking Cache");
 			}
-			RegistryKey rkGlobal = Registry.LocalMachine;
-			RegistryKey rkEmailMgrGlobal = rkGlobal.OpenSubKey("SOFTWARE\\QuaveRo\\Control Center\\Global");
+			RegistryKey rkLocalMachine = Registry.LocalMachine;
+			RegistryKey rkEmailMgrGlobal = rkLocalMachine.OpenSubKey("SOFTWARE\\QuaveRo\\Control Center\\Global");
 			int intSophisFound = 1;
 			StreamReader srCache = null;
 
@@ -400,7 +398,7 @@ namespace VELDEMEX
 				{
 					rkEmailMgrGlobal.Close();
 				}
-				rkGlobal.Close();
+				rkLocalMachine.Close();
 			}
 
 			// If nothing usable was cached, or the cache could not be read, the central lookup is
